@@ -30,7 +30,7 @@ namespace CodexOfficialUsage
         /// The user's SID has its dashes replaced so that the mutex and pipe names are unique to
         /// each Windows user, which lets several users each run their own instance.
         /// </summary>
-        internal static readonly string UserId = WindowsIdentity.GetCurrent().User.Value.Replace('-', '_');
+        internal static readonly string UserId = Type.GetType("Mono.Runtime") != null ? Environment.UserName : WindowsIdentity.GetCurrent().User.Value.Replace('-', '_');
         internal static readonly string PipeName = "CodexOfficialUsage_" + UserId;
         [STAThread]
         static int Main(string[] args)
@@ -344,6 +344,43 @@ namespace CodexOfficialUsage
     {
         [DllImport("user32.dll")] internal static extern bool SetProcessDpiAwarenessContext(IntPtr value);
         [DllImport("user32.dll")] internal static extern bool SetProcessDPIAware();
+        [DllImport("user32.dll")] internal static extern IntPtr SetThreadDpiAwarenessContext(IntPtr value);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool PostMessage(IntPtr window, uint message, IntPtr wParam, IntPtr lParam);
+        internal delegate bool EnumWindowsProc(IntPtr window, IntPtr arg);
+        [DllImport("user32.dll")] internal static extern bool EnumWindows(EnumWindowsProc callback, IntPtr arg);
+        [DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr window);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern int GetWindowTextLength(IntPtr window);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern int GetWindowLong(IntPtr window, int index);
+        [DllImport("user32.dll")] internal static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+        [DllImport("user32.dll")] internal static extern IntPtr GetForegroundWindow();
+        [DllImport("user32.dll")] internal static extern bool GetPhysicalCursorPos(out POINT point);
+        [DllImport("user32.dll")] internal static extern bool SetForegroundWindow(IntPtr window);
+        [DllImport("user32.dll")] internal static extern IntPtr CreatePopupMenu();
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern bool AppendMenu(IntPtr menu, uint flags, UIntPtr id, string text);
+        [DllImport("user32.dll")] internal static extern uint TrackPopupMenuEx(IntPtr menu, uint flags, int x, int y, IntPtr window, IntPtr parameters);
+        [DllImport("user32.dll")] internal static extern bool GetMenuItemRect(IntPtr window, IntPtr menu, uint item, out RECT rect);
+        [DllImport("user32.dll")] internal static extern bool EndMenu();
+        [DllImport("user32.dll")] internal static extern bool DestroyMenu(IntPtr menu);
+        [DllImport("user32.dll")] static extern IntPtr MonitorFromPoint(POINT point, uint flags);
+        [DllImport("shcore.dll")] static extern int GetDpiForMonitor(IntPtr monitor, int type, out uint dpiX, out uint dpiY);
+        [DllImport("shell32.dll")] internal static extern int Shell_NotifyIconGetRect(ref NOTIFYICONIDENTIFIER identifier, out RECT rect);
+        [StructLayout(LayoutKind.Sequential)] internal struct POINT { public int X, Y; }
+        [StructLayout(LayoutKind.Sequential)] internal struct RECT { public int Left, Top, Right, Bottom; }
+        [StructLayout(LayoutKind.Sequential)] internal struct NOTIFYICONIDENTIFIER { public uint cbSize; public IntPtr hWnd; public uint uID; public Guid guidItem; }
+        /// <summary>
+        /// The effective DPI of the monitor nearest to the point; 96 when it cannot be read.
+        /// </summary>
+        internal static int DpiAt(Point point)
+        {
+            uint x, y;
+            try { return GetDpiForMonitor(MonitorFromPoint(new POINT { X = point.X, Y = point.Y }, 2), 0, out x, out y) == 0 && x > 0 ? (int)x : 96; }
+            catch { return 96; }
+        }
+        internal static bool IsCodexProcess(int pid)
+        {
+            try { using (Process process = Process.GetProcessById(pid)) return IsCodexPath(process.MainModule.FileName); }
+            catch { return false; }
+        }
         /// <summary>
         /// Matches case-insensitively. The path must contain the package-folder marker anywhere and
         /// end with the executable name.
