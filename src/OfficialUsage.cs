@@ -44,12 +44,15 @@ namespace CodexOfficialUsage
             // already holds it, so this process only forwards the command and exits.
             using (Mutex mutex = new Mutex(true, "Global\\" + PipeName, out created))
             {
-                if (!created)
+                // Any unrecognised or empty argument is sent as "refresh". For example,
+                // launching with no arguments while an instance is running asks that instance
+                // to refresh.
+                string forward = command == "--stop" ? "stop" : command == "--configure" ? "configure" : command == "--details" ? "details" : command == "--menu" ? "menu" : command == "--status" ? "status" : command == "--menu-test" ? "menu-test" : command == "--independent-test" ? "independent-test" : "refresh";
+                // Mono keeps named mutexes inside one process, so there a command that reaches a
+                // running instance's pipe is what shows that one is running.
+                if (!created || (Type.GetType("Mono.Runtime") != null && SendCommand(forward)))
                 {
-                    // Any unrecognised or empty argument is sent as "refresh". For example,
-                    // launching with no arguments while an instance is running asks that instance
-                    // to refresh.
-                    SendCommand(command == "--stop" ? "stop" : command == "--configure" ? "configure" : command == "--details" ? "details" : command == "--menu" ? "menu" : command == "--status" ? "status" : command == "--menu-test" ? "menu-test" : command == "--independent-test" ? "independent-test" : "refresh");
+                    if (!created) SendCommand(forward);
                     return 0;
                 }
                 // "--stop" with no running instance has nothing to stop, so it exits before any UI
@@ -78,9 +81,9 @@ namespace CodexOfficialUsage
         }
         /// <summary>
         /// Connects with a 3-second timeout and writes a single line. Every failure is swallowed,
-        /// so a busy or stuck instance never blocks the sender.
+        /// so a busy or stuck instance never blocks the sender; the result tells whether it was sent.
         /// </summary>
-        static void SendCommand(string command) { try { using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out)) { pipe.Connect(3000); using (StreamWriter writer = new StreamWriter(pipe)) writer.WriteLine(command); } } catch { } }
+        static bool SendCommand(string command) { try { using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out)) { pipe.Connect(3000); using (StreamWriter writer = new StreamWriter(pipe)) writer.WriteLine(command); } return true; } catch { return false; } }
         /// <summary>
         /// Returns 0 on success. Codes 2–6 identify which check failed, and 9 means an exception
         /// was thrown.

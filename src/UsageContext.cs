@@ -804,10 +804,12 @@ namespace CodexOfficialUsage
             {
                 try
                 {
-                    var security = new PipeSecurity();
+                    // Mono has no pipe security (its pipe is a Unix socket), so there the server is
+                    // built without one.
+                    var security = Type.GetType("Mono.Runtime") != null ? null : new PipeSecurity();
                     // The only access rule added is full control for the current user, so
                     // connections are limited to that account.
-                    security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+                    if (security != null) security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
                     using (var server = new NamedPipeServerStream(Program.PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security))
                     {
                         server.WaitForConnection();
