@@ -83,7 +83,7 @@ namespace CodexOfficialUsage
         /// Hidden control used only as a BeginInvoke target, so that work from the worker, the pipe
         /// thread and deferred calls runs on the UI thread.
         /// </summary>
-        private readonly System.Windows.Forms.Control dispatch = new System.Windows.Forms.Control();
+        private readonly Control dispatch = new Control();
         /// <summary>
         /// Counts restarts since the last snapshot with status "running"; ScheduleRestart uses it
         /// to pick a delay of 1 s, 5 s or 30 s.
@@ -303,15 +303,15 @@ namespace CodexOfficialUsage
                     if (type == "validation" && setup != null) setup.OnValidation(data);
                     if (type == "snapshot")
                     {
-                        var s = Json.At(data, "data") as Dictionary<string, object>;
-                        if (s != null)
+                        var snapshot = Json.At(data, "data") as Dictionary<string, object>;
+                        if (snapshot != null)
                         {
-                            usageMode = Json.Str(Json.At(s, "mode"));
-                            floating.UpdateData(s);
-                            detailWindow.UpdateData(s);
+                            usageMode = Json.Str(Json.At(snapshot, "mode"));
+                            floating.UpdateData(snapshot);
+                            detailWindow.UpdateData(snapshot);
                             // A snapshot with status "running" shows the restarted worker is
                             // healthy, so the restart backoff starts again at 1 s.
-                            if (Json.Str(Json.At(s, "status")) == "running") restartAttempts = 0;
+                            if (Json.Str(Json.At(snapshot, "status")) == "running") restartAttempts = 0;
                         }
                     }
                     if (type == "speed")
@@ -463,7 +463,7 @@ namespace CodexOfficialUsage
         /// </summary>
         private IntPtr TrayWindowHandle()
         {
-            var field = typeof(NotifyIcon).GetField("window", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var field = typeof(NotifyIcon).GetField("window", BindingFlags.Instance | BindingFlags.NonPublic);
             var window = field == null ? null : field.GetValue(tray) as NativeWindow;
             return window == null ? dispatch.Handle : window.Handle;
         }
@@ -508,7 +508,7 @@ namespace CodexOfficialUsage
                 // Returning here still runs the finally block, so trayMenuOpen and DeferUpdates
                 // are reset.
                 if (!Native.GetPhysicalCursorPos(out physicalPoint)) return;
-                var idField = typeof(NotifyIcon).GetField("id", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                var idField = typeof(NotifyIcon).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (idField != null)
                 {
                     var iconId = new Native.NOTIFYICONIDENTIFIER { cbSize = (uint)Marshal.SizeOf(typeof(Native.NOTIFYICONIDENTIFIER)), hWnd = trayWindow, uID = (uint)(int)idField.GetValue(tray) };
@@ -526,8 +526,8 @@ namespace CodexOfficialUsage
                 for (var i = 0; i < menu.Items.Count; i++)
                 {
                     var item = menu.Items[i];
-                    var repeat = item as ToolStripMenuItem;
-                    var flags = (item is ToolStripSeparator ? MF_SEPARATOR : (repeat != null && repeat.Checked ? MF_CHECKED : 0u) | (!item.Enabled ? MenuDisabled : 0u));
+                    var menuItem = item as ToolStripMenuItem;
+                    var flags = (item is ToolStripSeparator ? MF_SEPARATOR : (menuItem != null && menuItem.Checked ? MF_CHECKED : 0u) | (!item.Enabled ? MenuDisabled : 0u));
                     // Command ids are the item index plus 1, so the 0 that TrackPopupMenuEx
                     // returns when nothing is chosen never matches an item.
                     Native.AppendMenu(nativeMenu, flags, new UIntPtr((uint)(i + 1)), item.Text);
@@ -833,7 +833,7 @@ namespace CodexOfficialUsage
                         }
                     }
                 }
-                catch { if (!quitting) System.Threading.Thread.Sleep(200); }
+                catch { if (!quitting) Thread.Sleep(200); }
             }
         }
 
