@@ -25,12 +25,17 @@ namespace CodexOfficialUsage
 {
     static class Program
     {
+        /// <summary>
+        /// True under Mono, where the Windows-only user SID and pipe security are not available and
+        /// a named mutex is held only inside its own process.
+        /// </summary>
+        internal static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
         internal static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CodexOfficialUsage", "data");
         /// <summary>
         /// The user's SID has its dashes replaced so that the mutex and pipe names are unique to
         /// each Windows user, which lets several users each run their own instance.
         /// </summary>
-        internal static readonly string UserId = Type.GetType("Mono.Runtime") != null ? Environment.UserName : WindowsIdentity.GetCurrent().User.Value.Replace('-', '_');
+        internal static readonly string UserId = OnMono ? Environment.UserName : WindowsIdentity.GetCurrent().User.Value.Replace('-', '_');
         internal static readonly string PipeName = "CodexOfficialUsage_" + UserId;
         [STAThread]
         static int Main(string[] args)
@@ -50,7 +55,7 @@ namespace CodexOfficialUsage
                 string forward = command == "--stop" ? "stop" : command == "--configure" ? "configure" : command == "--details" ? "details" : command == "--menu" ? "menu" : command == "--status" ? "status" : command == "--menu-test" ? "menu-test" : command == "--independent-test" ? "independent-test" : "refresh";
                 // Mono keeps named mutexes inside one process, so there a command that reaches a
                 // running instance's pipe is what shows that one is running.
-                if (!created || (Type.GetType("Mono.Runtime") != null && SendCommand(forward)))
+                if (!created || (OnMono && SendCommand(forward)))
                 {
                     if (!created) SendCommand(forward);
                     return 0;

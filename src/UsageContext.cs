@@ -806,7 +806,7 @@ namespace CodexOfficialUsage
                 {
                     // Mono has no pipe security (its pipe is a Unix socket), so there the server is
                     // built without one.
-                    var security = Type.GetType("Mono.Runtime") != null ? null : new PipeSecurity();
+                    var security = Program.OnMono ? null : new PipeSecurity();
                     // The only access rule added is full control for the current user, so
                     // connections are limited to that account.
                     if (security != null) security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
