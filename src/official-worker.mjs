@@ -31,7 +31,7 @@ function detectMode() {
   const auth = readJson(path.join(codexHome(), 'auth.json'));
   return (!provider || provider === 'openai') && auth && auth.tokens && typeof auth.tokens === 'object' ? 'official' : 'cpa';
 }
-const isOfficial = () => detectMode() === 'official' && !config.simulateCpa;
+const isOfficial = (simulateCpa) => detectMode() === 'official' && !simulateCpa;
 
 class PortalError extends Error { constructor(code) { super(code); this.code = code; } }
 
@@ -124,7 +124,7 @@ async function refresh() {
     send({ type: 'snapshot', data: { mode: detectMode(), status: 'unconfigured', collectorActive: false, budget: null, used: null, remaining: null, models: [], updatedAt: new Date().toISOString() } });
     return;
   }
-  const official = isOfficial(), collecting = official && active;
+  const official = isOfficial(config.simulateCpa), collecting = official && active;
   try {
     let usage = await portal(config.baseUrl, config.apiKey, 'GET', '/api/usage');
     if (collecting) {
@@ -146,7 +146,7 @@ async function refresh() {
 }
 
 async function validate(message) {
-  const official = detectMode() === 'official' && !message.simulateCpa;
+  const official = isOfficial(message.simulateCpa);
   let ok = false;
   try {
     await portal(message.portalUrl, message.key, 'GET', '/api/usage');
